@@ -1,0 +1,66 @@
+using System;
+using System.Globalization;
+using Clients.Dejavoo.Clients;
+using Clients.Dejavoo.Models;
+using Clients.Dejavoo.Models.Configs;
+using RestSharp;
+using Serilog;
+
+namespace Example
+{
+    /// <summary>
+    /// Calls the client library as its callers do, one job a command line.
+    /// </summary>
+    public static class Program
+    {
+        private const string Usage = @"Payment gateway (GATEWAY_URL, default http://127.0.0.1:8400/):
+  sale|auth|return|void|tipadjust TPN AUTHKEY AMOUNT REFERENCEID [TIP]
+  status TPN AUTHKEY REFERENCEID
+  statuslist TPN AUTHKEY FROMINDEX TOINDEX
+  settle TPN AUTHKEY
+  terminalstatus TPN AUTHKEY";
+
+        public static int Main(string[] args)
+        {
+            try
+            {
+                Run(args);
+                return 0;
+            }
+            catch (Exception exception) when (exception is IndexOutOfRangeException || exception is FormatException || exception is ArgumentException)
+            {
+                Console.WriteLine($"{exception.Message}\n{Usage}");
+                return 2;
+            }
+        }
+
+        private static void Run(string[] args)
+        {
+            var server = Environment.GetEnvironmentVariable("GATEWAY_URL") ?? "http://127.0.0.1:8400/";
+            var logger = Log.Logger;
+            var client = new PaymentClient(new DejavooClientConfig { Server = server }, logger);
+            RestResponse response = args[0] switch
+            {
+                "sale" => client.Sale(Body(args)),
+                "auth" => client.Auth(Body(args)),
+                "return" => client.Return(Body(args)),
+                "void" => client.Void(Body(args)),
+                "tipadjust" => client.TipAdjust(Body(args)),
+                "status" => client.GetStatus(new StatusBody { Tpn = args[1], Authkey = args[2], ReferenceId = args[3] }),
+                "statuslist" => client.GetStatusList(new StatusListBody { Tpn = args[1], Authkey = args[2], TransactionFromIndex = int.Parse(args[3]), TransactionToIndex = int.Parse(args[4]) }),
+                "settle" => client.Settle(new SettleBody { Tpn = args[1], Authkey = args[2], ReferenceId = Guid.NewGuid().ToString() }),
+                "terminalstatus" => new CommonClient(logger).TerminalStatus(server, args[2], args[1]),
+                _ => throw new ArgumentException($"Unknown command '{args[0]}'.")
+            };
+            Console.WriteLine($"{args[0]}: HTTP {(int)response.StatusCode} {response.ErrorMessage}\n{response.Content}");
+        }
+
+        private static DejavooBody Body(string[] args)
+        {
+            decimal? tip = args.Length > 5 ? Amount(args[5]) : null;
+            return new DejavooBody(args[1], args[2], Amount(args[3]), args[4], args[4], tip) { MerchantNumber = 1 };
+        }
+
+        private static decimal Amount(string value) => decimal.Parse(value, CultureInfo.InvariantCulture);
+    }
+}
