@@ -1,13 +1,16 @@
 #!/usr/bin/env bash
-# Builds, starts the payment gateway stand-in on http://127.0.0.1:8400/, runs each argument as one
-# command line of the example, then stops the stand-in.
+# Builds, starts the stand-ins on this machine (the payment gateway on http://127.0.0.1:8400/, and
+# moto with an empty bucket named payments), runs each argument as one command line of the example,
+# then stops the stand-ins.
 set -u
 cd "$(dirname "$0")/.."
 dotnet build Dejavoo.slnx -nologo -v q > /dev/null || exit 1
+source stubs/moto.sh
 mono stubs/Gateway/bin/Debug/net48/Gateway.exe http://127.0.0.1:8400/ > /dev/null &
-trap 'kill $!' EXIT
-sleep 1
-for line in "$@"; do
+trap "kill $! $moto_pid" EXIT
+until (exec 3<> /dev/tcp/127.0.0.1/8400) 2> /dev/null; do sleep 0.2; done
+python3 -c "import urllib.request as r; r.urlopen(r.Request('$AWS_ENDPOINT_URL_S3/payments', method='PUT'))"
+for line in "${@:-}"; do
   echo "> $line"
-  mono example/bin/Debug/net48/Example.exe $line
+  eval "mono example/bin/Debug/net48/Example.exe $line"
 done
