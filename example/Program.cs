@@ -1,12 +1,18 @@
 using System;
 using System.Globalization;
+using System.Linq;
+using System.Threading;
 using Clients.Dejavoo.Clients;
 using Clients.Dejavoo.Models;
 using Clients.Dejavoo.Models.Configs;
 using LazyCache;
 using Newtonsoft.Json;
+using Plugin.App;
+using Plugin.App.Models;
+using Resto.Front.Api.Exceptions;
 using RestSharp;
 using Serilog;
+using Stubs.Host;
 
 namespace Example
 {
@@ -25,7 +31,9 @@ Storage bucket (AWS_ENDPOINT_URL_S3 points at it):
   s3-create BUCKET ACCESSKEY SECRETKEY KEY CONTENT
   s3-list BUCKET ACCESSKEY SECRETKEY TPN[,TPN...] [EXCLUDEDLINE[,EXCLUDEDLINE...]]
   s3-get|s3-delete BUCKET ACCESSKEY SECRETKEY KEY
-  s3-rename BUCKET ACCESSKEY SECRETKEY KEY NEWKEY";
+  s3-rename BUCKET ACCESSKEY SECRETKEY KEY NEWKEY
+The plug-in in an in-memory host, steps run in order (settings.json beside the plug-in, or FILE):
+  host [FILE.json] [pay SUM] [tip AMOUNT] [cancel] [settle] [silent AMOUNT TIP FEE]";
 
         public static int Main(string[] args)
         {
@@ -43,6 +51,12 @@ Storage bucket (AWS_ENDPOINT_URL_S3 points at it):
 
         private static void Run(string[] args)
         {
+            if (args[0] == "host")
+            {
+                RunHost(args);
+                return;
+            }
+
             if (args[0].StartsWith("s3-"))
             {
                 RunBucket(args);
@@ -95,6 +109,86 @@ Storage bucket (AWS_ENDPOINT_URL_S3 points at it):
                     throw new ArgumentException($"Unknown command '{args[0]}'.");
             }
             Console.WriteLine($"{args[0]} {args[4]}: done. Keys now: {string.Join(", ", client.SentToS3(settings, s3 => s3.ListObjectsV2(new Amazon.S3.Model.ListObjectsV2Request { BucketName = args[1] }).S3Objects.ConvertAll(item => item.Key)) ?? new())}");
+        }
+
+        /// <summary>
+        /// Does what the host does: opens orders, takes their payments through the plug-in, and shows
+        /// the order, what was printed and the errors as the cashier sees them.
+        /// </summary>
+        private static void RunHost(string[] args)
+        {
+            var host = new InMemoryHost();
+            var first = args.Length > 1 && args[1].EndsWith(".json") ? 2 : 1;
+            using var plugin = new DejavooPlugin(host, host.Credentials, first == 2 ? args[1] : null);
+            var terminal = plugin.TerminalService;
+            Order order = null;
+            PaymentItem payment = null;
+            for (var i = first; i < args.Length; i++)
+            {
+                Console.WriteLine($"> {args[i]}");
+                try
+                {
+                    switch (args[i])
+                    {
+                        case "pay":
+                            order = host.OpenOrder(Amount(args[++i]));
+                            payment = host.AddPayment(order, order.ResultSum);
+                            host.Pay(payment, context => terminal.Pay(order, payment, context, host, null));
+                            break;
+                        case "tip":
+                            terminal.AdjustTipToPayment(order, payment, Amount(args[++i]), host);
+                            break;
+                        case "cancel":
+                            host.Cancel(order, payment, context => terminal.Cancel(order.Id, payment.Id, context));
+                            break;
+                        case "settle":
+                            terminal.Settle();
+                            break;
+                        case "silent":
+                            order = host.OpenOrder(Amount(args[i + 1]));
+                            payment = host.AddPayment(order, order.ResultSum);
+                            terminal.PaySilently(order, payment, new DejavooPayData
+                            {
+                                Amount = order.ResultSum, PreTips = Amount(args[i + 2]), Fee = Amount(args[i + 3]), ReferenceId = payment.Id.ToString(), CardType = "Visa", Last4 = "1111"
+                            });
+                            i += 3;
+                            Thread.Sleep(TimeSpan.FromSeconds(5));
+                            break;
+                        default:
+                            throw new ArgumentException($"Unknown step '{args[i]}'.");
+                    }
+                }
+                catch (PaymentActionFailedException exception)
+                {
+                    Console.WriteLine($"Error: {exception.Message}");
+                }
+
+                Show(host, order, plugin);
+            }
+        }
+
+        private static void Show(InMemoryHost host, Order order, DejavooPlugin plugin)
+        {
+            if (order is not null)
+            {
+                Console.WriteLine($"Order {order.Number}: {order.ResultSum:0.00}");
+                foreach (var item in order.Payments.Select(item => ("payment", item)).Concat(order.Donations.Select(item => ("donation", item))))
+                {
+                    Console.WriteLine($"  {item.Item1} {item.item.Type.Name}: {item.item.Sum:0.00}");
+                }
+                foreach (var line in plugin.ReceiptFooter.GetPaymentInfo(order.Id))
+                {
+                    Console.WriteLine($"  footer: {line}");
+                }
+            }
+            while (host.Printed.TryDequeue(out var text))
+            {
+                Console.WriteLine($"Printed:\n  {text.Replace("\n", "\n  ")}");
+            }
+            while (host.Notifications.TryDequeue(out var message))
+            {
+                Console.WriteLine($"Notification: {message}");
+            }
         }
 
         private static DejavooBody Body(string[] args)

@@ -1,7 +1,6 @@
 using System.Linq;
 using Clients.Dejavoo.Clients;
 using Clients.Dejavoo.Models;
-using Clients.Dejavoo.Models.Configs;
 using Serilog;
 using Xunit;
 
@@ -9,19 +8,12 @@ namespace Tests
 {
     public class PaymentClientTests : GatewayTests
     {
-        private readonly PaymentClient _client;
-
-        public PaymentClientTests()
-        {
-            _client = new PaymentClient(new DejavooClientConfig { Server = Url }, Log.Logger);
-        }
-
         private static DejavooBody Body(decimal amount, string referenceId, decimal? tip = null) => new("1111", "key", amount, referenceId, "7", tip);
 
         [Fact]
         public void SaleRecordsAmountTipAndFee()
         {
-            var data = _client.Sale(Body(20.00m, "r1", 2m)).Data;
+            var data = Client.Sale(Body(20.00m, "r1", 2m)).Data;
 
             Assert.Equal("Approved", data.GeneralResponse.Message);
             Assert.Equal(("r1", "7"), (data.ReferenceId, data.InvoiceNumber));
@@ -31,7 +23,7 @@ namespace Tests
         [Fact]
         public void AuthWithoutTipHasZeroTip()
         {
-            var amounts = _client.Auth(Body(10m, "r1")).Data.Amounts;
+            var amounts = Client.Auth(Body(10m, "r1")).Data.Amounts;
 
             Assert.Equal((10m, 0m, 0.30m), (amounts.Amount, amounts.TipAmount, amounts.FeeAmount));
         }
@@ -39,7 +31,7 @@ namespace Tests
         [Fact]
         public void ReturnRefundsTheAmountSent()
         {
-            var data = _client.Return(Body(20.60m, "r2")).Data;
+            var data = Client.Return(Body(20.60m, "r2")).Data;
 
             Assert.Equal(("0000", 20.60m, 0m), (data.GeneralResponse.StatusCode, data.Amounts.Amount, data.Amounts.FeeAmount));
         }
@@ -47,18 +39,18 @@ namespace Tests
         [Fact]
         public void VoidMarksTheSaleVoided()
         {
-            _client.Sale(Body(5m, "r1"));
+            Client.Sale(Body(5m, "r1"));
 
-            Assert.True(_client.Void(Body(5m, "r1")).Data.Voided);
-            Assert.True(_client.GetStatus(new StatusBody { Tpn = "1111", ReferenceId = "r1" }).Data.Voided);
+            Assert.True(Client.Void(Body(5m, "r1")).Data.Voided);
+            Assert.True(Client.GetStatus(new StatusBody { Tpn = "1111", ReferenceId = "r1" }).Data.Voided);
         }
 
         [Fact]
         public void TipAdjustChangesTipAndTotal()
         {
-            _client.Sale(Body(10m, "r1", 1m));
+            Client.Sale(Body(10m, "r1", 1m));
 
-            var amounts = _client.TipAdjust(Body(10m, "r1", 3m)).Data.Amounts;
+            var amounts = Client.TipAdjust(Body(10m, "r1", 3m)).Data.Amounts;
 
             Assert.Equal((3m, 13.30m), (amounts.TipAmount, amounts.TotalAmount));
         }
@@ -66,10 +58,10 @@ namespace Tests
         [Fact]
         public void StatusAnswersTheRecordedSaleOrNotFound()
         {
-            _client.Sale(Body(10m, "r1"));
+            Client.Sale(Body(10m, "r1"));
 
-            Assert.Equal(10m, _client.GetStatus(new StatusBody { Tpn = "1111", ReferenceId = "r1" }).Data.Amounts.Amount);
-            Assert.NotEqual("Approved", _client.GetStatus(new StatusBody { Tpn = "1111", ReferenceId = "r9" }).Data.GeneralResponse.Message);
+            Assert.Equal(10m, Client.GetStatus(new StatusBody { Tpn = "1111", ReferenceId = "r1" }).Data.Amounts.Amount);
+            Assert.NotEqual("Approved", Client.GetStatus(new StatusBody { Tpn = "1111", ReferenceId = "r9" }).Data.GeneralResponse.Message);
         }
 
         [Fact]
@@ -77,10 +69,10 @@ namespace Tests
         {
             foreach (var referenceId in new[] { "r1", "r2", "r3", "r4" })
             {
-                _client.Sale(Body(1m, referenceId));
+                Client.Sale(Body(1m, referenceId));
             }
 
-            var transactions = _client.GetStatusList(new StatusListBody { Tpn = "1111", TransactionFromIndex = 2, TransactionToIndex = 3 }).Data.Transactions;
+            var transactions = Client.GetStatusList(new StatusListBody { Tpn = "1111", TransactionFromIndex = 2, TransactionToIndex = 3 }).Data.Transactions;
 
             Assert.Equal(new[] { "r2", "r3" }, transactions.Select(item => item.ReferenceId));
         }
@@ -88,11 +80,11 @@ namespace Tests
         [Fact]
         public void SettleClosesTheBatch()
         {
-            Assert.Equal("1", _client.Sale(Body(1m, "r1")).Data.BatchNumber);
+            Assert.Equal("1", Client.Sale(Body(1m, "r1")).Data.BatchNumber);
 
-            Assert.Equal("Approved", _client.Settle(new SettleBody { Tpn = "1111", ReferenceId = "s1" }).Data.GeneralResponse.Message);
+            Assert.Equal("Approved", Client.Settle(new SettleBody { Tpn = "1111", ReferenceId = "s1" }).Data.GeneralResponse.Message);
 
-            Assert.Equal("2", _client.Sale(Body(1m, "r2")).Data.BatchNumber);
+            Assert.Equal("2", Client.Sale(Body(1m, "r2")).Data.BatchNumber);
         }
 
         [Fact]

@@ -37,6 +37,8 @@ namespace Stubs.Gateway
         /// </summary>
         private const string CardNumber = "4111111111111111";
 
+        private const string ReturnType = "Return";
+
         private readonly HttpListener _listener = new();
         private readonly decimal _feePercent;
         private readonly Dictionary<string, List<ResponseData>> _transactions = new();
@@ -205,7 +207,7 @@ namespace Stubs.Gateway
             var transactionNumber = transactions.Count + 1;
             var transaction = new ResponseData
             {
-                PaymentType = isReturn ? "Return" : body.PaymentType,
+                PaymentType = isReturn ? ReturnType : body.PaymentType,
                 AuthCode = (transactionNumber * 7919 % 1000000).ToString("D6"),
                 ReferenceId = body.ReferenceId,
                 InvoiceNumber = body.InvoiceNumber,
@@ -243,7 +245,9 @@ namespace Stubs.Gateway
 
         private ResponseData Find(string tpn, string referenceId)
         {
-            return Transactions(tpn).LastOrDefault(item => item.ReferenceId == referenceId);
+            var transactions = Transactions(tpn).Where(item => item.ReferenceId == referenceId).ToList();
+            // A return sent under its sale's reference id does not hide the sale.
+            return transactions.LastOrDefault(item => item.PaymentType != ReturnType) ?? transactions.LastOrDefault();
         }
 
         private List<ResponseData> Transactions(string tpn)
