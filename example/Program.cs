@@ -33,7 +33,7 @@ Storage bucket (AWS_ENDPOINT_URL_S3 points at it):
   s3-get|s3-delete BUCKET ACCESSKEY SECRETKEY KEY
   s3-rename BUCKET ACCESSKEY SECRETKEY KEY NEWKEY
 The plug-in in an in-memory host, steps run in order (settings.json beside the plug-in, or FILE):
-  host [FILE.json] [pay SUM] [tip AMOUNT] [cancel] [settle] [silent AMOUNT TIP FEE]";
+  host [FILE.json] [pay SUM] [tip AMOUNT] [cancel] [settle] [silent AMOUNT TIP FEE] [remote SUM]";
 
         public static int Main(string[] args)
         {
@@ -153,6 +153,14 @@ The plug-in in an in-memory host, steps run in order (settings.json beside the p
                             });
                             i += 3;
                             Thread.Sleep(TimeSpan.FromSeconds(5));
+                            break;
+                        case "remote":
+                            order = host.OpenOrder(Amount(args[++i]), true);
+                            Console.WriteLine($"Delivery order {order.Number} is open; the plug-in pays it from a matching record in the bucket.");
+                            for (var second = 0; second < 60 && !order.Payments.Any(); second++)
+                            {
+                                Thread.Sleep(TimeSpan.FromSeconds(1));
+                            }
                             break;
                         default:
                             throw new ArgumentException($"Unknown step '{args[i]}'.");

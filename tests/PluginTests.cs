@@ -11,12 +11,14 @@ using Stubs.Host;
 namespace Tests
 {
     /// <summary>
-    /// The plug-in started in an in-memory host, with the shipped settings pointed at a fresh gateway.
+    /// The plug-in started in an in-memory host, with the shipped settings pointed at a fresh gateway
+    /// and at a bucket of its own, polled every second.
     /// </summary>
     public abstract class PluginTests : GatewayTests
     {
         protected readonly InMemoryHost Host = new();
         protected readonly DejavooPlugin Plugin;
+        protected readonly string BucketName = "b" + Guid.NewGuid().ToString("N");
         private readonly string _settingsPath = Path.GetTempFileName();
 
         protected PluginTests()
@@ -33,6 +35,8 @@ namespace Tests
             var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.json");
             var config = new BaseConfigurationService<DejavooConfig>(shipped).Get();
             config.Server = Url;
+            config.AwsSettings.BucketName = BucketName;
+            config.RemotePayInterval = 1;
             change(config);
             File.WriteAllText(_settingsPath, config.ToJson(Formatting.Indented));
         }

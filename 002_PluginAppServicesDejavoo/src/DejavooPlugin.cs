@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Autofac;
 using Clients.Dejavoo.Clients;
 using Clients.Dejavoo.Models.Configs;
@@ -17,11 +18,16 @@ namespace Plugin.App
 {
     /// <summary>
     /// The plug-in's start: the host creates it with its operation service and credentials, and
-    /// takes payments through <see cref="TerminalService"/>. Disposing it releases what it built.
+    /// takes payments through <see cref="TerminalService"/>. It runs RemotePay at once and then
+    /// every RemotePayInterval seconds. Disposing it stops that and releases what it built.
     /// </summary>
     public sealed class DejavooPlugin : IDisposable
     {
         private readonly IContainer _container;
+        private readonly TimeSpan _remotePayInterval;
+        private readonly object _remotePayLock = new();
+        private readonly Timer _remotePayTimer;
+        private bool _disposed;
 
         /// <param name="settingsPath">The JSON settings file; by default settings.json beside the plug-in,
         /// where it was loaded from, even when the host runs a shadow copy of it.</param>
@@ -35,7 +41,9 @@ namespace Plugin.App
             builder.RegisterInstance(operationService).ExternallyOwned();
             builder.RegisterInstance(credentials).ExternallyOwned();
             builder.RegisterInstance(configurationService);
-            builder.RegisterInstance(configurationService.Get()).As<DejavooClientConfig>();
+            var config = configurationService.Get();
+            _remotePayInterval = TimeSpan.FromSeconds(config.RemotePayInterval);
+            builder.RegisterInstance(config).As<DejavooClientConfig>();
             builder.RegisterType<CachingService>().As<IAppCache>().SingleInstance();
             builder.RegisterType<PaymentClient>().AsImplementedInterfaces().SingleInstance();
             builder.RegisterType<RemotePaymentClient>().AsImplementedInterfaces().SingleInstance();
@@ -50,6 +58,12 @@ namespace Plugin.App
 
             TerminalService = _container.Resolve<ITerminalService>();
             ReceiptFooter = _container.Resolve<ReceiptFooterStorageService>();
+
+            // The next poll is set only when one ends, so two never overlap.
+            lock (_remotePayLock)
+            {
+                _remotePayTimer = new Timer(_ => RemotePay(operationService), null, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+            }
         }
 
         public ITerminalService TerminalService { get; }
@@ -59,9 +73,39 @@ namespace Plugin.App
         /// </summary>
         public ReceiptFooterStorageService ReceiptFooter { get; }
 
+        /// <summary>
+        /// Waits for a running poll to end.
+        /// </summary>
         public void Dispose()
         {
+            lock (_remotePayLock)
+            {
+                _disposed = true;
+                _remotePayTimer.Dispose();
+            }
             _container.Dispose();
+        }
+
+        private void RemotePay(IOperationService operationService)
+        {
+            lock (_remotePayLock)
+            {
+                if (_disposed)
+                {
+                    return;
+                }
+
+                try
+                {
+                    TerminalService.RemotePay(operationService);
+                }
+                catch (Exception exception)
+                {
+                    _container.Resolve<ILogger>().Error(exception, "[DejavooTerminal][{Method}] {Error}", nameof(RemotePay), exception.Message);
+                }
+
+                _remotePayTimer.Change(_remotePayInterval, Timeout.InfiniteTimeSpan);
+            }
         }
     }
 }

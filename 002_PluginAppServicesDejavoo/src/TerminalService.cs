@@ -118,7 +118,7 @@ namespace Plugin.App.Services.Dejavoo
                     var amount = (decimal)remotePayData.Amount / 100;
                     var surchargeAmount = (decimal)remotePayData.SurchargeAmount / 100;
                     var tipAmount = (decimal)remotePayData.TipAmount / 100;
-                    _logger.Information("[AWS S3] Transaction {Key} was found for delivery order {OrderNumber}:{OrderId}", order.Number, order.Id, remotePayData.FileKey);
+                    _logger.Information("[AWS S3] Transaction {Key} was found for delivery order {OrderNumber}:{OrderId}", remotePayData.FileKey, order.Number, order.Id);
                     DejavooBody? createBody = null;
                     // Without a main terminal, the record's own Tpn is used with an empty auth key
                     // and merchant number 1. This body is what later returns and tip adjustments
