@@ -42,7 +42,7 @@ The plug-in in an in-memory host, steps run in order (settings.json beside the p
                 Run(args);
                 return 0;
             }
-            catch (Exception exception) when (exception is IndexOutOfRangeException || exception is FormatException || exception is ArgumentException)
+            catch (Exception exception) when (exception is IndexOutOfRangeException || exception is FormatException || exception is ArgumentException || exception is System.IO.IOException)
             {
                 Console.WriteLine($"{exception.Message}\n{Usage}");
                 return 2;

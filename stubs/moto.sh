@@ -4,4 +4,7 @@ moto_port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1",
 python3 -m moto.server -H 127.0.0.1 -p "$moto_port" > /dev/null 2>&1 &
 moto_pid=$!
 export AWS_ENDPOINT_URL_S3=http://127.0.0.1:$moto_port
-until (exec 3<> "/dev/tcp/127.0.0.1/$moto_port") 2> /dev/null; do sleep 0.2; done
+until (exec 3<> "/dev/tcp/127.0.0.1/$moto_port") 2> /dev/null; do
+  kill -0 $moto_pid 2> /dev/null || { echo "moto did not start: python3 -m moto.server needs the moto package"; exit 1; }
+  sleep 0.2
+done

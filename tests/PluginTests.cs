@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Clients.Dejavoo.Models;
 using Newtonsoft.Json;
 using Plugin.App;
@@ -55,6 +56,17 @@ namespace Tests
         protected ResponseData[] Transactions(string tpn = "1111")
         {
             return Client.GetStatusList(new StatusListBody { Tpn = tpn, TransactionFromIndex = 1, TransactionToIndex = 100 }).Data.Transactions;
+        }
+
+        /// <summary>
+        /// Waits up to 20 seconds for what the plug-in does on its own threads.
+        /// </summary>
+        protected static void WaitFor(Func<bool> condition)
+        {
+            for (var attempt = 0; attempt < 100 && !condition(); attempt++)
+            {
+                Thread.Sleep(200);
+            }
         }
 
         public override void Dispose()

@@ -34,14 +34,6 @@ namespace Tests
 
         private string[] Keys() => _bucket.SentToS3(_settings, s3 => s3.ListObjectsV2(new ListObjectsV2Request { BucketName = BucketName }).S3Objects.Select(item => item.Key).ToArray());
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            for (var attempt = 0; attempt < 100 && !condition(); attempt++)
-            {
-                Thread.Sleep(200);
-            }
-        }
-
         [Fact]
         public void RecordPaysItsDeliveryOrderAndIsMarkedHandled()
         {

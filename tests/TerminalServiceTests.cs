@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using Clients.Dejavoo.Models;
 using Plugin.App.Models;
 using Plugin.Sdk.Extensions;
@@ -143,7 +142,7 @@ namespace Tests
 
             Assert.Single(Plugin.ReceiptFooter.GetPaymentInfo(order.Id));
             Assert.Empty(order.Donations);
-            Thread.Sleep(TimeSpan.FromSeconds(5));
+            WaitFor(() => order.Donations.Count == 2);
             Assert.Equal(new[] { 0.30m, 1m }, order.Donations.Select(item => item.Sum).OrderBy(item => item));
             Assert.Single(Host.Printed);
         }
