@@ -7,6 +7,7 @@ using Clients.Dejavoo.Models.Configs;
 using LazyCache;
 using Newtonsoft.Json;
 using Plugin.Sdk.Extensions;
+using Resto.Front.Api.Exceptions;
 using Serilog;
 using Xunit;
 
@@ -62,6 +63,19 @@ namespace Tests
             Assert.Empty(first.Payments);
             Assert.Empty(second.Payments);
             Assert.Equal(new[] { "pay_1111_a.json", "pay_1111_b.json" }, Keys());
+        }
+
+        [Fact]
+        public void ConflictAfterTheCardPaymentMarksTheRecordFailed()
+        {
+            var order = Host.OpenOrder(10m, true);
+            Host.NextDonationError = new EntityModifiedException("The order was changed elsewhere.");
+            PutRecord("pay_1111_a.json", 1, 1000, order.Number);
+
+            WaitFor(() => Keys().Contains("pay_1111_a.json.failed.error"));
+
+            Assert.Single(order.Payments);
+            Assert.Equal(new[] { "pay_1111_a.json.failed", "pay_1111_a.json.failed.error" }, Keys());
         }
 
         [Fact]

@@ -75,6 +75,18 @@ namespace Tests
         }
 
         [Fact]
+        public void GetPaymentsReadsRecordsBeyondTheFirstListingPage()
+        {
+            for (var index = 0; index < 1000; index++)
+            {
+                Put($"a{index:D4}", "");
+            }
+            Put("pay_1111_z.json", "{\"Id\":\"z\"}");
+
+            Assert.Equal("z", Assert.Single(_client.GetPayments(_settings, new string[0])).ReferenceId);
+        }
+
+        [Fact]
         public void GetPaymentsKeepsOnlyMatchingParsedRecordsOnce()
         {
             Put("pay_1111_2222_b.json", "{\"Id\":\"b\"}");

@@ -54,7 +54,7 @@ namespace Tests
             var exception = Assert.Throws<PaymentActionFailedException>(() => Pay(20m));
 
             Assert.Contains("(Only partial payment available)", exception.Message);
-            Assert.Contains(Transactions(), item => item.PaymentType == "Return" && item.Amounts.Amount == 20m);
+            Assert.Equal(20m, Assert.Single(Transactions(), item => item.PaymentType == "Return").Amounts.Amount);
         }
     }
 

@@ -112,6 +112,7 @@ namespace Plugin.App.Services.Dejavoo
             {
                 var order = item.Order;
                 var remotePayData = item.PaymentData;
+                var paymentAdded = false;
 
                 try
                 {
@@ -161,6 +162,7 @@ namespace Plugin.App.Services.Dejavoo
                     // The card amount excludes tip and surcharge, which are stored as separate
                     // donations.
                     operationService.AddPreliminaryPaymentItem(amount, additionalData, paymentType, order, _credentials);
+                    paymentAdded = true;
                     UpdateDonation(operationService, order, tipDonationType, customData, tipAmount);
                     UpdateDonation(operationService, order, feeDonationType, customData, surchargeAmount);
                     // Marked successful only after the payment and both donations went through.
@@ -170,11 +172,13 @@ namespace Plugin.App.Services.Dejavoo
                 }
                 catch (Exception ex)
                 {
-                    // These errors leave the record unmarked, so a later call can pick it up
-                    // again.
-                    if (ex is EntityAlreadyInUseException
+                    // Before the card payment is added, these errors leave the record unmarked, so a
+                    // later call can pick it up again. After it, the order has a payment and no
+                    // later call would match it, so the record is marked failed below.
+                    if (!paymentAdded
+                        && (ex is EntityAlreadyInUseException
                         || ex is EntityModifiedException
-                        || ex is EntityNotFoundException)
+                        || ex is EntityNotFoundException))
                     {
                         _logger.Information("[AWS S3] [DejavooTerminal][{Method}] Delivery order {Number}:{Id} was not processed due to error: {Error}", nameof(RemotePay), order.Number, order.Id, ex.Message);
                         continue;
@@ -244,12 +248,13 @@ namespace Plugin.App.Services.Dejavoo
             DejavooPayData? payData = null;
             // A failed immediate Sale response is not final, because the terminal may still finish
             // the transaction. So the error is only logged, and the outcome is taken from status
-            // polling below.
+            // polling below. A partial approval ("0001") is final: its Return has already been
+            // sent, so the error propagates and no second Return follows.
             try
             {
                 payData = GetDejavooPayDataOrThrow(createBody, response);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (response.Data?.GeneralResponse?.StatusCode != "0001")
             {
                 _logger.Information("Payment failed as part of a Sail request: {Message}", ex.Message);
             }

@@ -116,6 +116,11 @@ namespace Stubs.Host
 
         public ConcurrentQueue<string> Notifications { get; } = new();
 
+        /// <summary>
+        /// When set, the next AddDonation throws it, as the host does when the order was changed elsewhere.
+        /// </summary>
+        public Exception NextDonationError { get; set; }
+
         public Order OpenOrder(decimal sum, bool isDelivery = false)
         {
             var order = new Order { Number = System.Threading.Interlocked.Increment(ref _lastNumber), ResultSum = sum, IsDelivery = isDelivery };
@@ -182,6 +187,12 @@ namespace Stubs.Host
             if (!donationType.PaymentTypes.Contains(paymentType))
             {
                 throw new InvalidOperationException($"Donation type does not take {paymentType.Name}.");
+            }
+
+            if (NextDonationError is { } error)
+            {
+                NextDonationError = null;
+                throw error;
             }
 
             var donation = new PaymentItem { Sum = sum, Type = paymentType, AdditionalData = additionalData };

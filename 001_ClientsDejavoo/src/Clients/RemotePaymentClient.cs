@@ -292,7 +292,7 @@ namespace Clients.Dejavoo.Clients
         }
 
         /// <summary>
-        /// A single ListObjectsV2 call returns at most one page, so keys beyond it are never seen.
+        /// Follows the continuation tokens, so keys on every page of the listing are returned.
         /// </summary>
         private string[] GetFileNames(AmazonS3Client client, AwsSettings settings)
         {
@@ -302,9 +302,15 @@ namespace Clients.Dejavoo.Clients
             };
 
             var response = client.ListObjectsV2(putRequest);
+            var keys = response.S3Objects.Select(item => item.Key).ToList();
+            while (response.IsTruncated)
+            {
+                putRequest.ContinuationToken = response.NextContinuationToken;
+                response = client.ListObjectsV2(putRequest);
+                keys.AddRange(response.S3Objects.Select(item => item.Key));
+            }
 
-            return response.S3Objects
-                .Select(item => item.Key)
+            return keys
                 .ToArray();
         }
 
