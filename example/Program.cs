@@ -17,7 +17,7 @@ using Stubs.Host;
 namespace Example
 {
     /// <summary>
-    /// Calls the client library as its callers do, one job a command line.
+    /// Calls the client library as its callers do, one call a command line.
     /// </summary>
     public static class Program
     {

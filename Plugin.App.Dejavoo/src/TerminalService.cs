@@ -762,9 +762,9 @@ namespace Plugin.App.Services.Dejavoo
             var generalResponse = responseData.GeneralResponse;
             if (generalResponse == null)
             {
-                const string errorText2 = "Failed to make a payment through the payment terminal. (Empty GeneralResponse).";
-                _printService.PrintResponseData(responseData, errorText2);
-                throw new PaymentActionFailedException(errorText2);
+                const string errorText = "Failed to make a payment through the payment terminal. (Empty GeneralResponse).";
+                _printService.PrintResponseData(responseData, errorText);
+                throw new PaymentActionFailedException(errorText);
             }
 
             // A "0001" result is reversed through Return with the same create body (same reference

@@ -266,13 +266,13 @@ namespace Clients.Dejavoo.Clients
 
         public void DeleteFile(AmazonS3Client client, AwsSettings settings, string fileKey)
         {
-            var putRequest = new DeleteObjectRequest
+            var deleteRequest = new DeleteObjectRequest
             {
                 BucketName = settings.BucketName,
                 Key = fileKey
             };
 
-            client.DeleteObject(putRequest);
+            client.DeleteObject(deleteRequest);
             
             _logger.Information("[AWS S3] File deleted {FileKey}", fileKey);
         }
@@ -296,17 +296,17 @@ namespace Clients.Dejavoo.Clients
         /// </summary>
         private string[] GetFileNames(AmazonS3Client client, AwsSettings settings)
         {
-            var putRequest = new ListObjectsV2Request
+            var listRequest = new ListObjectsV2Request
             {
                 BucketName = settings.BucketName
             };
 
-            var response = client.ListObjectsV2(putRequest);
+            var response = client.ListObjectsV2(listRequest);
             var keys = response.S3Objects.Select(item => item.Key).ToList();
             while (response.IsTruncated)
             {
-                putRequest.ContinuationToken = response.NextContinuationToken;
-                response = client.ListObjectsV2(putRequest);
+                listRequest.ContinuationToken = response.NextContinuationToken;
+                response = client.ListObjectsV2(listRequest);
                 keys.AddRange(response.S3Objects.Select(item => item.Key));
             }
 
@@ -324,13 +324,13 @@ namespace Clients.Dejavoo.Clients
                 $"{nameof(GetFileData)} {settings.AccessKey} {settings.SecretKey} {settings.BucketName} {fileKey}",
                 _ =>
                 {
-                    var putRequest = new GetObjectRequest
+                    var getRequest = new GetObjectRequest
                     {
                         BucketName = settings.BucketName,
                         Key = fileKey
                     };
 
-                    using (var response = client.GetObject(putRequest))
+                    using (var response = client.GetObject(getRequest))
                     {
                         using (var streamReader = new StreamReader(response.ResponseStream))
                         {
